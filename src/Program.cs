@@ -84,6 +84,8 @@ class GLeadsLauncher
                     appProcess.WaitForExit();
 
                     Log($"Process {appProcess.Id} has exited.");
+                    appProcess.Dispose();
+                    foreach (var p in existingProcesses) p.Dispose();
 
                     // Si AutoRestart est désactivé, on termine et on ne redémarre pas l'application
                     if (!IsAutoRestartEnabled())
@@ -147,6 +149,10 @@ class GLeadsLauncher
                 catch (Exception ex)
                 {
                     Log($"Error killing old process {p.Id}: {ex.Message}");
+                }
+                finally
+                {
+                    p.Dispose();
                 }
             }
 
