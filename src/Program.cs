@@ -120,8 +120,8 @@ class GLeadsLauncher
         {
             // The app must sit in the launcher's own folder and also runs with that folder as its
             // working directory.
-            string exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string appPath = Path.Combine(exePath, APP_NAME);
+            string exeDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string appPath = Path.Combine(exeDirectory, APP_NAME);
 
             if (!File.Exists(appPath))
             {
@@ -164,7 +164,7 @@ class GLeadsLauncher
             {
                 FileName = appPath,
                 UseShellExecute = true,
-                WorkingDirectory = exePath
+                WorkingDirectory = exeDirectory
             };
 
             Process appProcess = Process.Start(psi);
